@@ -96,6 +96,23 @@ internal sealed class EncounterAdapters : IDisposable
     /// </summary>
     private bool CanObserve => NetworkServer.active && plugin.Current is { Ended: false };
     /// <summary>
+    /// Checks every contract but false_son (MeridianObserver owns it) against the game's assembly;
+    /// a key whose members are missing is disabled with its failure stored. Then attaches the hooks
+    /// that Dispose detaches. A hook that cannot attach disables the keys that depend on it, so
+    /// this never throws.
+    /// </summary>
+    public void Install()
+    {
+        foreach (var key in EncounterContracts.All.Keys.Where(k => k != "false_son"))
+            try { EncounterContracts.Require(key, typeof(Run).Assembly.GetType); enabled.Add(key); }
+            catch (Exception error) { Disable(key, error); }
+        try { On.RoR2.EntityStateMachine.SetState += SetState; stateHook = true; }
+        catch (Exception error) { foreach (var key in stateFamilies.Values) Disable(key, error); }
+        try { InstallScripted(); } catch (Exception error) { Disable("twisted_scavenger", error); Disable("voidling", error); }
+        try { InstallVoidling(); } catch (Exception error) { Disable("voidling", error); }
+        CharacterBody.onBodyStartGlobal += BodyStart; UnityEngine.SceneManagement.SceneManager.activeSceneChanged += SceneChanged; lifecycleHooks = true;
+    }
+    /// <summary>
     /// Kept out of line, so a missing hook target fails when this method is JIT-compiled on call,
     /// where the caller can catch it.
     /// </summary>

@@ -18,6 +18,11 @@ internal sealed class MeridianObserver(Plugin plugin){readonly Plugin plugin=plu
  /// </summary>
  internal bool Active=>Installed&&run==plugin.Current&&controller&&progress!=null&&progress.Phase>=1&&progress.Phase<=3;
  /// <summary>
+ /// Throws the contract's MissingMemberException before hooking anything when the game lacks a
+ /// member the observer needs.
+ /// </summary>
+ internal void Install(){EncounterContracts.Require("false_son",typeof(Run).Assembly.GetType);On.RoR2.MeridianEventTriggerInteraction.HandleNodeGateActivation+=PhaseChanged;On.RoR2.MeridianEventTriggerInteraction.HandleMeridianEventClearedState+=Cleared;Installed=true;}
+ /// <summary>
  /// The original handler runs first, so the game applies the state even when tracking bails out or
  /// throws. A newly chosen event drops the record. A later phase for a different run or controller
  /// is ignored because only phase 1 creates a record. Players are enrolled only when Observe
