@@ -41,7 +41,7 @@ internal static class ObservedRouteSource
                 r.FrogCost=$"Glass Frog: {System.Math.Max(0,frog.maxPets-petted)} pets remaining; {frog.purchaseInteraction.cost} per pet ({frog.purchaseInteraction.costType}).";
             }
         }
-        r.ActiveChallenge=Plugin.Instance.Encounters.ActiveChallenge;
+        r.ActiveChallenge=Plugin.Instance.ActiveChallenge;
         r.HarvesterSecondPhase=Plugin.Instance.Encounters.HarvesterSecondPhase;
         cache[user]=new(){At=Time.unscaledTime,Value=r}; return r;
     }

@@ -131,6 +131,7 @@ namespace RoR2.ContentManagement
                 foreach (var u in pack.unlockableDefs) UnlockableCatalog.defs[u.cachedName] = u;
             }
             foreach (var body in BodyCatalog.bodies) body.GetComponent<CharacterBody>().bodyIndex = BodyCatalog.FindBodyIndex(body);
+            BodyCatalog.availability.MakeAvailable();
             RoR2BepInExPack.VanillaFixes.SaferAchievementManager.Collect();
         }
         static void Drain(IEnumerator step) { while (step != null && step.MoveNext()) if (step.Current is IEnumerator inner) Drain(inner); }

@@ -55,6 +55,16 @@ namespace RoR2
         public static string GetBodyName(BodyIndex index) => (int)index >= 0 && (int)index < bodies.Count ? bodies[(int)index].name : null;
         public static GameObject FindBodyPrefab(string name) => bodies.FirstOrDefault(b => b.name == name);
         public static GameObject GetBodyPrefab(BodyIndex index) => (int)index >= 0 && (int)index < bodies.Count ? bodies[(int)index] : null;
+        /// <summary>Made available once content loading has filled the catalog.</summary>
+        public static readonly ResourceAvailability availability = new ResourceAvailability();
+    }
+
+    /// <summary>Runs each waiting action once the resource is available; later ones run at once.</summary>
+    public sealed class ResourceAvailability
+    {
+        Action waiting; bool available;
+        public void CallWhenAvailable(Action action) { if (available) action(); else waiting += action; }
+        internal void MakeAvailable() { available = true; var a = waiting; waiting = null; a?.Invoke(); }
     }
 
     public static class SkinCatalog

@@ -226,6 +226,9 @@ namespace RoR2.UI
         /// <summary>Opens the screen for the game program with the user and survivor in place before it is enabled.</summary>
         public static CharacterSelectController Open(LocalUser user, SurvivorDef survivor)
         {
+            // On a screen already open, the player picks another survivor there.
+            var open = FindObjectOfType<CharacterSelectController>();
+            if (open) { open.currentSurvivorDef = survivor; open.survivorName.text = Language.GetString(survivor.displayNameToken); return open; }
             var root = UIBuild.Root("CharacterSelect");
             root.SetActive(false);
             var controller = root.AddComponent<CharacterSelectController>();
