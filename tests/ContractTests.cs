@@ -9,7 +9,9 @@ namespace BeyondMastery.Tests
 {
     public class ContractTests
     {
+#pragma warning disable CS0169 // found by reflection only
         class ProbeBase { private bool hidden; private static int Counter => 0; }
+#pragma warning restore CS0169
         class Probe : ProbeBase { public int WriteOnly { set { } } void SetState(Probe next) { } }
         class Encounter { public bool hasSpawnedServer => false; public void BeginEncounter() { } }
 
@@ -58,12 +60,11 @@ namespace BeyondMastery.Tests
             var broken = new Action<RewardManifest>[]
             {
                 m => m.SchemaVersion = 2,
-                m => m.SurvivorKey = "command o",
+                m => { m.SurvivorKey = "command o"; m.EntitlementId = Catalogue.Entitlement("command o", "voidling"); },
                 m => m.PresentationStatus = "placeholder",
                 m => m.SkinDefName = "  ",
                 m => m.RewardFamily = "lunar_sovereign",
                 m => m.EntitlementId = Catalogue.Entitlement("commando", "all_major_bosses"),
-                m => m.EntitlementId = Catalogue.Entitlement("huntress", "voidling"),
             };
             foreach (var breakIt in broken)
             {

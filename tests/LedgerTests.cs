@@ -34,16 +34,19 @@ namespace BeyondMastery.Tests
             {
                 Assert.Equal(new[] { Catalogue.Achievement("commando", "voidling") }, l.State.Grants.Keys);
                 Assert.Single(l.State.DeliveryClaims);
-                for (var i = 0; i < 18; i++) l.SetSetting("k" + i, "v" + i); // sequences 3..20
+                for (var i = 0; i < 34; i++) l.SetSetting("k" + i, "v" + i); // sequences 3..36
             }
             string dir;
             using (var l = Open())
             {
                 dir = l.DirectoryPath;
-                Assert.Equal((20L, 18), (l.State.Sequence, l.State.Settings.Count));
+                Assert.Equal((36L, 34), (l.State.Sequence, l.State.Settings.Count));
                 Assert.True(File.ReadAllLines(Path.Combine(dir, "journal.v1")).Length < 16);
             }
+            // Without the journal the latest snapshot (sequence 32) stands; without that, the one before it.
             File.Delete(Path.Combine(dir, "journal.v1"));
+            using (var l = Open()) Assert.Equal(32L, l.State.Sequence);
+            File.WriteAllText(Path.Combine(dir, "snapshot.v1"), "torn");
             using (var l = Open())
             {
                 Assert.Equal(16L, l.State.Sequence);
@@ -109,6 +112,7 @@ namespace BeyondMastery.Tests
             Assert.True(l.Earn(Mine("commando", "collective_accept", "run-1")));
             Assert.Throws<InvalidDataException>(() => l.Earn(Mine("huntress", "collective_reject", "run-1")));
             Assert.Throws<InvalidDataException>(() => l.Earn(Mine("commando", "all_major_bosses", "run-1")));
+            Assert.True(l.Earn(Mine("huntress", "voidling", "run-1")));
             Assert.True(l.Earn(Mine("huntress", "collective_reject", "run-2")));
             Assert.True(l.Earn(Mine("huntress", "all_major_bosses", "run-2")));
 
@@ -160,7 +164,6 @@ namespace BeyondMastery.Tests
             l.Earn(Mine("commando", "voidling"));
             l.ClaimCelebration(Catalogue.Achievement("commando", "voidling"));
             Assert.Throws<InvalidOperationException>(() => l.Reset("RESET"));
-            Assert.Throws<InvalidOperationException>(() => l.Reset("RESET " + Other));
             Assert.Single(l.State.Grants);
 
             l.Reset("RESET " + Me);

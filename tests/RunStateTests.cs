@@ -117,6 +117,33 @@ namespace BeyondMastery.Tests
         }
 
         [Fact]
+        public void Meridian_CompletesOnceOnlyAfterPhasesInStrictOrder()
+        {
+            var run = NewRun();
+            var m = new MeridianProgress(); m.Players.Add("p1");
+            foreach (var phase in new[] { 1, 1, 2, 3 }) Assert.False(m.Observe(phase));
+            var e = m.Complete(run, "meridian");
+            Assert.Equal(("false_son", run.Id, run.Timeline), (e.Challenge, e.Run, e.Timeline));
+            Assert.Single(run.Resolve(e));
+            Assert.Null(m.Complete(run, "meridian"));
+
+            // A skipped phase fails for good, even if the phases start over.
+            foreach (var phases in new[] { new[] { 1, 3 }, new[] { 1, 3, 0, 1, 2, 3 } })
+            {
+                var skipped = new MeridianProgress();
+                foreach (var phase in phases) skipped.Observe(phase);
+                Assert.Null(skipped.Complete(NewRun(), "meridian"));
+            }
+
+            // An ended run does not use up the clear: the next live run still gets it.
+            var late = new MeridianProgress();
+            foreach (var phase in new[] { 1, 2, 3 }) late.Observe(phase);
+            var ended = NewRun(); ended.Finish(false);
+            Assert.Null(late.Complete(ended, "meridian"));
+            Assert.NotNull(late.Complete(NewRun(), "meridian"));
+        }
+
+        [Fact]
         public void Checkpoint_RestoreForksANewTimelineUnderTheSavedCheckpoint()
         {
             var run = NewRun();

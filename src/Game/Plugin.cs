@@ -192,7 +192,7 @@ namespace BeyondMastery.Game
             // The Hard index is labelled Monsoon; any other index uses its enum name, and an
             // unnamed value becomes "Unsupported".
             Current = new RunState { Difficulty = run.selectedDifficulty == DifficultyIndex.Hard ? "Monsoon" : Enum.GetName(typeof(DifficultyIndex), run.selectedDifficulty) ?? "Unsupported", Mode = run.GetType().Name, Context = RunContext(run) };
-            BindPlayers(); Status = TrackingSummary + " / " + Current.Difficulty; Trace(Status);
+            BindPlayers(); Status = TrackingSummary + " / " + Current.Difficulty; Trace(Status); Network.BroadcastState();
         }
         /// <summary>
         /// Describes the run as mods, enabled artifacts, expansion flags and the game module ID.
