@@ -14,8 +14,6 @@ namespace EntityStates
     public class EntityState
     {
         public EntityStateMachine outer;
-        public virtual void OnEnter() { }
-        public virtual void OnExit() { }
     }
     public class BaseState : EntityState { }
 }
@@ -97,7 +95,7 @@ namespace RoR2
         internal string family;
         public EntityStates.EntityState state { get; private set; }
         public void SetState(EntityStates.EntityState newState) => global::On.RoR2.EntityStateMachine.Invoke(Apply, this, newState);
-        static void Apply(EntityStateMachine self, EntityStates.EntityState next) { self.state?.OnExit(); next.outer = self; self.state = next; next.OnEnter(); }
+        static void Apply(EntityStateMachine self, EntityStates.EntityState next) { next.outer = self; self.state = next; }
     }
 
     public sealed class CombatSquad : MonoBehaviour
@@ -142,11 +140,10 @@ namespace RoR2
     {
         public static VoidRaidGauntletController instance { get; private set; }
         private ScriptedCombatEncounter[] phaseEncounters = Array.Empty<ScriptedCombatEncounter>();
-        internal bool outroPortalSpawned;
         void Awake() => instance = this;
         void OnDestroy() { if (instance == this) instance = null; }
         internal void SetPhases(ScriptedCombatEncounter[] phases) => phaseEncounters = phases;
-        public void SpawnOutroPortal() => global::On.RoR2.VoidRaidGauntletController.Invoke(self => { self.outroPortalSpawned = true; UnityEngine.Debug.Log("The outro portal opens."); }, this);
+        public void SpawnOutroPortal() => global::On.RoR2.VoidRaidGauntletController.Invoke(self => UnityEngine.Debug.Log("The outro portal opens."), this);
     }
 
     public sealed class ChampRushMissionController : MonoBehaviour

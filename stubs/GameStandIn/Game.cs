@@ -257,8 +257,6 @@ namespace RoR2
         public HealthComponent healthComponent;
         public BodyIndex bodyIndex = BodyIndex.None;
         public Texture portraitIcon;
-        public CharacterMaster master;
-        public bool isPlayerControlled => master && master.playerControlled;
         internal static void Started(CharacterBody body) => onBodyStartGlobal?.Invoke(body);
     }
 
@@ -285,7 +283,7 @@ namespace RoR2
             body = Instantiate(prefab);
             body.name = prefab.name; body.SetActive(true);
             var b = body.GetComponent<CharacterBody>();
-            b.master = this; b.healthComponent = body.GetComponent<HealthComponent>() ?? body.AddComponent<HealthComponent>();
+            b.healthComponent = body.GetComponent<HealthComponent>() ?? body.AddComponent<HealthComponent>();
             var team = body.GetComponent<TeamComponent>() ?? body.AddComponent<TeamComponent>(); team.teamIndex = teamIndex;
             CharacterBody.Started(b);
             return b;
@@ -332,7 +330,6 @@ namespace RoR2
         internal LocalUser localUser;
         public LocalUser GetSenderLocalUser() { var s = sender; return localUser ?? LocalUserManager.readOnlyLocalUsersList.FirstOrDefault(u => u.currentNetworkUser == s); }
         public string GetArgString(int index) => index < userArgs.Count ? userArgs[index] : throw new ArgumentException("Argument " + index + " is missing");
-        public int Count => userArgs.Count;
     }
 
     /// <summary>The developer console: static [ConCommand] methods found by reflection in the loaded assemblies.</summary>

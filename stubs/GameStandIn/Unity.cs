@@ -256,8 +256,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float unscaledTime { get; internal set; }
-        public static float time => unscaledTime;
-        public static float deltaTime { get; internal set; }
     }
 
     public static class Debug
@@ -310,7 +308,7 @@ namespace StandIn
         public static event Action BeforeFrame;
         public static void Frame()
         {
-            Time.deltaTime = FrameTime; Time.unscaledTime += FrameTime;
+            Time.unscaledTime += FrameTime;
             BeforeFrame?.Invoke();
             var live = GameObject.all.Where(g => g && g.activeInHierarchy).SelectMany(g => g.components.OfType<Behaviour>()).ToList();
             foreach (var b in live) if (b.isActiveAndEnabled) b.Invoke("Update");

@@ -203,8 +203,7 @@ static class Program
         foreach (var nu in NetworkUser.readOnlyInstancesList.Where(n => n.localUser != null || NetworkServer.active)) MasterFor(nu);
         foreach (var u in LocalUserManager.readOnlyLocalUsersList)
         {
-            var hud = new GameObject("HUD", typeof(ObjectivePanelController)); Object.DontDestroyOnLoad(hud); runObjects.Add(hud);
-            hud.GetComponent<ObjectivePanelController>().currentMaster = u.cachedMaster;
+            var hud = ObjectivePanelController.Open(u.cachedMaster).gameObject; Object.DontDestroyOnLoad(hud); runObjects.Add(hud);
         }
         run.Begin();
         Console.WriteLine("Run started: " + difficulty + " (" + mode.Name + ")");
