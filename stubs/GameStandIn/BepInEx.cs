@@ -77,7 +77,6 @@ namespace BepInEx.Configuration
 
     public class ConfigFile
     {
-        static readonly Type[] supported = { typeof(string), typeof(bool), typeof(int), typeof(float) };
         readonly BepInPlugin owner;
         readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
         // Every Section/Key = value read from the file, so values of entries not bound (yet) survive a save.
@@ -101,44 +100,35 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            if (!supported.Contains(typeof(T))) throw new NotSupportedException("Config setting type " + typeof(T).Name + " is not supported");
-            lock (entries)
+            var entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
+            if (read.TryGetValue((section, key), out var text))
             {
-                if (entries.FirstOrDefault(e => e.Section == section && e.Key == key) is ConfigEntryBase bound)
-                    return bound as ConfigEntry<T> ?? throw new ArgumentException($"[{section}] {key} is already bound as {bound.SettingType.Name}");
-                var entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
-                if (read.TryGetValue((section, key), out var text))
-                {
-                    try { entry.Load((T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture)); }
-                    catch (Exception e) when (e is FormatException || e is OverflowException) { Console.WriteLine($"[Warning:BepInEx] {Path.GetFileName(ConfigFilePath)}: [{section}] {key} = {text} is not a {typeof(T).Name}; using the default"); }
-                }
-                entries.Add(entry);
-                Save();
-                return entry;
+                try { entry.Load((T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture)); }
+                catch (FormatException) { Console.WriteLine($"[Warning:BepInEx] {Path.GetFileName(ConfigFilePath)}: [{section}] {key} = {text} is not a {typeof(T).Name}; using the default"); }
             }
+            entries.Add(entry);
+            Save();
+            return entry;
         }
 
         public void Save()
         {
-            lock (entries)
+            var lines = new List<string>();
+            if (owner != null) lines.AddRange(new[] { $"## Settings file was created by plugin {owner.Name} v{owner.Version}", "## Plugin GUID: " + owner.GUID, "" });
+            var keys = entries.Select(e => (e.Section, e.Key)).Concat(read.Keys).Distinct().OrderBy(k => k.Item1, StringComparer.Ordinal).ThenBy(k => k.Item2, StringComparer.Ordinal);
+            foreach (var group in keys.GroupBy(k => k.Item1))
             {
-                var lines = new List<string>();
-                if (owner != null) lines.AddRange(new[] { $"## Settings file was created by plugin {owner.Name} v{owner.Version}", "## Plugin GUID: " + owner.GUID, "" });
-                var keys = entries.Select(e => (e.Section, e.Key)).Concat(read.Keys).Distinct().OrderBy(k => k.Item1, StringComparer.Ordinal).ThenBy(k => k.Item2, StringComparer.Ordinal);
-                foreach (var group in keys.GroupBy(k => k.Item1))
+                lines.Add($"[{group.Key}]"); lines.Add("");
+                foreach (var k in group)
                 {
-                    lines.Add($"[{group.Key}]"); lines.Add("");
-                    foreach (var k in group)
-                    {
-                        var e = entries.FirstOrDefault(x => x.Section == k.Item1 && x.Key == k.Item2);
-                        if (e == null) { lines.Add($"{k.Item2} = {read[k]}"); lines.Add(""); continue; }
-                        if (!string.IsNullOrEmpty(e.Description)) lines.AddRange(e.Description.Split('\n').Select(d => "## " + d.TrimEnd('\r')));
-                        lines.AddRange(new[] { "# Setting type: " + e.SettingType.Name, "# Default value: " + e.DefaultText, $"{e.Key} = {e.ValueText}", "" });
-                    }
+                    var e = entries.FirstOrDefault(x => x.Section == k.Item1 && x.Key == k.Item2);
+                    if (e == null) { lines.Add($"{k.Item2} = {read[k]}"); lines.Add(""); continue; }
+                    if (!string.IsNullOrEmpty(e.Description)) lines.AddRange(e.Description.Split('\n').Select(d => "## " + d.TrimEnd('\r')));
+                    lines.AddRange(new[] { "# Setting type: " + e.SettingType.Name, "# Default value: " + e.DefaultText, $"{e.Key} = {e.ValueText}", "" });
                 }
-                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(ConfigFilePath)));
-                System.IO.File.WriteAllLines(ConfigFilePath, lines);
             }
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(ConfigFilePath)));
+            System.IO.File.WriteAllLines(ConfigFilePath, lines);
         }
     }
 }
@@ -150,8 +140,7 @@ namespace BepInEx.Logging
         public string SourceName { get; } = name;
         void Log(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName}] {data}");
         public void LogInfo(object data) => Log("Info", data); public void LogWarning(object data) => Log("Warning", data);
-        public void LogError(object data) => Log("Error", data); public void LogMessage(object data) => Log("Message", data);
-        public void LogDebug(object data) => Log("Debug", data);
+        public void LogError(object data) => Log("Error", data);
     }
 }
 

@@ -42,10 +42,7 @@ namespace UnityEngine.Networking
         public NetworkWriter() { writer = new BinaryWriter(stream, Encoding.UTF8); }
         // A flag goes first so that null reads back as null.
         public void Write(string value) { writer.Write(value != null); if (value != null) writer.Write(value); }
-        public void Write(uint value) => writer.Write(value);
-        public void Write(int value) => writer.Write(value);
         public void Write(short value) => writer.Write(value);
-        public void Write(bool value) => writer.Write(value);
         public void Write(ulong value) => writer.Write(value);
         public byte[] ToArray() { writer.Flush(); return stream.ToArray(); }
     }
@@ -55,10 +52,7 @@ namespace UnityEngine.Networking
         readonly BinaryReader reader;
         public NetworkReader(byte[] buffer) { reader = new BinaryReader(new MemoryStream(buffer, false), Encoding.UTF8); }
         public string ReadString() => reader.ReadBoolean() ? reader.ReadString() : null;
-        public uint ReadUInt32() => reader.ReadUInt32();
-        public int ReadInt32() => reader.ReadInt32();
         public short ReadInt16() => reader.ReadInt16();
-        public bool ReadBoolean() => reader.ReadBoolean();
         public ulong ReadUInt64() => reader.ReadUInt64();
     }
 
@@ -157,7 +151,6 @@ namespace UnityEngine.Networking
         static readonly List<NetworkConnection> live = new List<NetworkConnection>();
         public static bool active { get; private set; }
         public static Dictionary<short, NetworkMessageDelegate> handlers { get; } = new Dictionary<short, NetworkMessageDelegate>();
-        public static IReadOnlyList<NetworkConnection> connections => live;
         public static event Action<NetworkConnection> onConnect;
         public static event Action<NetworkConnection> onDisconnect;
 
@@ -206,7 +199,6 @@ namespace UnityEngine.Networking
 
     public class NetworkClient
     {
-        public static List<NetworkClient> allClients { get; } = new List<NetworkClient>();
         public Dictionary<short, NetworkMessageDelegate> handlers { get; } = new Dictionary<short, NetworkMessageDelegate>();
         public NetworkConnection connection { get; private set; }
         public bool isConnected => connection != null && connection.isConnected;
@@ -222,9 +214,8 @@ namespace UnityEngine.Networking
             NetworkLoop.Attach();
             var socket = new TcpClient();
             try { socket.Connect(host, port); } catch { socket.Dispose(); throw; }
-            var conn = new NetworkConnection(socket, () => handlers, () => { allClients.Remove(this); onDisconnect?.Invoke(this); });
+            var conn = new NetworkConnection(socket, () => handlers, () => onDisconnect?.Invoke(this));
             connection = conn;
-            if (!allClients.Contains(this)) allClients.Add(this);
             conn.StartReading();
         }
 
