@@ -26,44 +26,48 @@ public sealed class NetworkTests
         return Encoding.UTF8.GetString(Convert.FromBase64String(File.ReadAllText(file).Trim().Split('|')[1]));
     }
 
-    /// <summary>A program's `wait` runs its frames at once, so what the other program has just sent gets a moment of real time to arrive first.</summary>
-    static Play.Session After(Play.Session s, string lines) { Thread.Sleep(300); return s.Send(lines); }
+    /// <summary>A program's `wait` runs its frames at once, so each side runs half a second of frames, a moment of
+    /// real time apart, until the watched output holds the text: what one program sends reaches the other between waits.</summary>
+    static void Pump(Play.Session watched, string lines, string text, params Play.Session[] others)
+    {
+        for (var i = 0; i < 300 && !watched.Output.Contains(text); i++) { foreach (var o in others) o.Send("wait 0.5\n"); watched.Send("wait 0.5\n" + lines); Thread.Sleep(100); }
+        watched.WaitFor(text);
+    }
 
     /// <summary>The client joins (AddPlayer, Welcome), says hello on its next tick, and the host answers.</summary>
-    static void Join(Play.Session host, ref int hostStatus, Play.Session client, int port)
+    static void Join(Play.Session host, Play.Session client, int port)
     {
         client.Send($"survivor Huntress\njoin {port}\n").WaitFor("Connected to");
-        After(host, "wait 1\nbm_status\n").WaitFor("Profile:", ++hostStatus);
-        After(client, "wait 6\nbm_status\n").WaitFor("Profile:");
-        After(host, "wait 1\nbm_status\n").WaitFor("Profile:", ++hostStatus);
-        After(client, "wait 1\nbm_status\n").WaitFor("Negotiated authoritative host evidence");
+        Pump(client, "bm_status\n", "Negotiated authoritative host evidence", host);
     }
 
     [Fact]
     public void Host_SendsAGrantQueuedWhileTheClientWasAway_ClientCommitsAndAcks_OutboxClears()
     {
-        int port = FreePort(), status = 0;
+        int port = FreePort(), exports = 0;
         var hostPlay = new Play(); var guestPlay = new Play();
         using var host = hostPlay.Open();
         host.Send($"survivor Commando\nhost {port}\n").WaitFor("Hosting on");
         using (var away = guestPlay.Open(Guest))
         {
-            Join(host, ref status, away, port);
+            Join(host, away, port);
             // The remote player is alive through the fight, then leaves before it ends.
             host.Send("run Monsoon\n" + Play.Mithrix.Replace("state BrotherEncounter EncounterFinished\n", "")).WaitFor("Encounter.BossDeath");
             away.Quit();
         }
-        After(host, "wait 0.1\n").WaitFor("Player left");
+        Pump(host, "", "Player left");
         Assert.Contains("bound participants=2; qualifying grants=2", host.Send("state BrotherEncounter EncounterFinished\n").WaitFor("Encounter.EncounterFinished").Output);
-        Assert.Contains(Outbox, HostLedger(host, hostPlay, ++status));
+        Assert.Contains(Outbox, HostLedger(host, hostPlay, ++exports));
 
         using var client = guestPlay.Open(Guest);
-        Join(host, ref status, client, port);
-        client.Send("wait 6\nprofile\nbm_matrix\nui\nclick 21\nui\n").WaitFor("Track / Untrack");
+        Join(host, client, port);
+        Pump(client, "", "Achievement unlocked", host);
+        client.Send("profile\nbm_matrix\nui\nclick 21\nui\n").WaitFor("Track / Untrack");
         var track = Regex.Match(client.Output, @"\[(\d+)\] Track / Untrack").Groups[1].Value;
-        client.Send($"click {track}\nobjectives\nbm_status\n").WaitFor("Profile:", 3);
-        After(host, "wait 6\n");
-        Assert.DoesNotContain(Outbox, HostLedger(host, hostPlay, ++status));
+        client.Send($"click {track}\nobjectives\n").WaitFor("Final Reckoning");
+        // The ack reaches the host, which clears the grant from its outbox.
+        for (var i = 0; i < 100 && HostLedger(host, hostPlay, ++exports).Contains(Outbox); i++) { client.Send("wait 0.5\n"); Thread.Sleep(100); host.Send("wait 0.5\n"); }
+        Assert.DoesNotContain(Outbox, HostLedger(host, hostPlay, ++exports));
         var output = client.Quit();
         Assert.Equal(1, Play.Count(output, "Achievement unlocked: Beyond Mastery: Huntress / Challenge 1"));
         Assert.Contains("achievement BeyondMastery.achievement.ror2.huntress.mithrix_karma8.v1", output);
@@ -73,15 +77,16 @@ public sealed class NetworkTests
     [Fact]
     public void ClientTracksTheHostRunFromItsStart()
     {
-        int port = FreePort(), status = 0;
+        var port = FreePort();
         using var host = new Play().Open();
         host.Send($"survivor Commando\nhost {port}\n").WaitFor("Hosting on");
         using var client = new Play().Open(Guest);
-        Join(host, ref status, client, port);
-        host.Send("run Monsoon\n").WaitFor("Scene: golemplains");
-        After(client, "wait 1\nbm_matrix\nui\nclick 21\nui\n").WaitFor("Track / Untrack");
+        Join(host, client, port);
+        client.Send("bm_matrix\nui\nclick 21\nui\n").WaitFor("Track / Untrack");
         var track = Regex.Match(client.Output, @"\[(\d+)\] Track / Untrack").Groups[1].Value;
-        Assert.Contains("Final Reckoning: 0/8\nComplete all eight major encounters, then win.", client.Send($"click {track}\nobjectives\nquit\n").Quit());
+        client.Send($"click {track}\n");
+        host.Send("run Monsoon\n").WaitFor("Scene: golemplains");
+        Pump(client, "objectives\n", "Final Reckoning: 0/8\nComplete all eight major encounters, then win.", host);
     }
 
     // ---- A stand-in host speaking the game program's wire (frame: length, message type, payload) ----
@@ -124,14 +129,17 @@ public sealed class NetworkTests
         var s = tcp.GetStream(); s.ReadTimeout = 60_000;
         Assert.Equal(1001, Read(s).type);                                  // AddPlayer
         Write(s, 1002, w => { w.Write(false); w.Write(7UL); });            // Welcome: network user 7
-        After(client, "wait 6\n");
+        Pump(client, "", "Joined as network user 7");
+        client.Send("wait 6\n");
         var profile = Up(s, "hello").GetProperty("Profile").GetString();   // hello
         Down(s, "hello", profile, "n1", 0);
         Down(s, "proof", profile, "n2", 1);
         Down(s, "proof", new string('a', 64), "n1", 2);
         Down(s, "proof", profile, "n1", 3);
-        After(client, "wait 1\nbm_status\n").WaitFor("Negotiated authoritative host evidence");
         // Acks come in the order packets were read: the first is for the only packet accepted.
-        Assert.Equal(3, Up(s, "ack").GetProperty("Sequence").GetInt64());
+        var ack = System.Threading.Tasks.Task.Run(() => Up(s, "ack"));
+        for (var i = 0; i < 300 && !ack.IsCompleted; i++) { client.Send("wait 0.5\n"); Thread.Sleep(100); }
+        Assert.Equal(3, ack.Result.GetProperty("Sequence").GetInt64());
+        Assert.Contains("Negotiated authoritative host evidence", client.Send("bm_status\n").WaitFor("Profile:").Output);
     }
 }
