@@ -17,9 +17,7 @@ public class ApiTests
     {
         var plugins = Play.PluginFolder + Path.PathSeparator + Play.ExampleFolder;
         var play = new Play();
-        var output = play.Run("content\nbm_matrix\nclick 54\nui\n" + Play.RunOn("moon2") + "karma 8\n"
-            + string.Concat("Phase1 Phase2 Phase3 Phase4 BossDeath EncounterFinished".Split(' ').Select(s => "state BrotherEncounter " + s + "\n"))
-            + "bm_matrix\nui\nskin Commando 1\n", plugins: plugins);
+        var output = play.Run("content\nbm_matrix\nclick 54\nui\n" + "survivor Commando\nrun Monsoon\n" + Play.Mithrix + "bm_matrix\nui\nskin Commando 1\n", plugins: plugins);
         Assert.Contains("skin CommandoBody skinCommandoLunar unlocked by " + Catalogue.Entitlement("ror2.commando", "mithrix_karma8"), output);
         Assert.Contains("Warden 0/10 |", output);
         Assert.Contains("IsEarned=True, completions=1", output);

@@ -120,7 +120,7 @@ public sealed class NetworkTests
     }
 
     [Fact]
-    public void Client_DropsPacketsOfAnotherNonceOrProfile()
+    public async System.Threading.Tasks.Task Client_DropsPacketsOfAnotherNonceOrProfile()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start();
         using var client = new Play().Open();
@@ -139,7 +139,7 @@ public sealed class NetworkTests
         // Acks come in the order packets were read: the first is for the only packet accepted.
         var ack = System.Threading.Tasks.Task.Run(() => Up(s, "ack"));
         for (var i = 0; i < 300 && !ack.IsCompleted; i++) { client.Send("wait 0.5\n"); Thread.Sleep(100); }
-        Assert.Equal(3, ack.Result.GetProperty("Sequence").GetInt64());
+        Assert.Equal(3, (await ack).GetProperty("Sequence").GetInt64());
         Assert.Contains("Negotiated authoritative host evidence", client.Send("bm_status\n").WaitFor("Profile:").Output);
     }
 }

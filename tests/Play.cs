@@ -83,8 +83,5 @@ internal sealed class Play
     /// <summary>Mithrix on moon2 with Karma 8, every phase finishing as in the game.</summary>
     internal const string Mithrix = "scene moon2\nkarma 8\nstate BrotherEncounter Phase1\nstate BrotherEncounter Phase2\nstate BrotherEncounter Phase3\nstate BrotherEncounter Phase4\nstate BrotherEncounter BossDeath\nstate BrotherEncounter EncounterFinished\n";
 
-    /// <summary>Lines a script needs to play a run on Monsoon with one survivor up to a scene.</summary>
-    internal static string RunOn(string scene, string survivor = "Commando", string difficulty = "Monsoon") => $"survivor {survivor}\nrun {difficulty}\nscene {scene}\n";
-
     internal static int Count(string text, string part) => text.Split(new[] { part }, StringSplitOptions.None).Length - 1;
 }

@@ -8,8 +8,7 @@ namespace BeyondMastery.Tests;
 public class ScreenTests
 {
     // Commando earns Mithrix on Karma 8 (the matrix's first cell, Commando's row).
-    static readonly string Mithrix = Play.RunOn("moon2") + "karma 8\n"
-        + string.Concat("Phase1 Phase2 Phase3 Phase4 BossDeath EncounterFinished".Split(' ').Select(s => "state BrotherEncounter " + s + "\n"));
+    static readonly string Mithrix = "survivor Commando\nrun Monsoon\n" + Play.Mithrix;
 
     /// <summary>The output after the last occurrence of the command line "> command".</summary>
     static string After(string output, string command) => output.Substring(output.LastIndexOf("> " + command + "\n"));
