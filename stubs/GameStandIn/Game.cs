@@ -136,7 +136,7 @@ namespace RoR2
     public sealed class UserProfile
     {
         public static event Action<UserProfile> onLoadoutChangedGlobal;
-        public string fileName, name;
+        public string fileName;
         public readonly List<string> achievementsList = new List<string>();
         internal readonly HashSet<string> unlockables = new HashSet<string>();
         internal readonly Dictionary<string, int> eclipseLevels = new Dictionary<string, int>();
@@ -173,7 +173,7 @@ namespace RoR2
         internal static UserProfile Load(string folder, string name)
         {
             Directory.CreateDirectory(folder);
-            var p = new UserProfile { fileName = name, name = name, path = Path.Combine(folder, name + ".txt") };
+            var p = new UserProfile { fileName = name, path = Path.Combine(folder, name + ".txt") };
             if (File.Exists(p.path))
                 foreach (var parts in File.ReadAllLines(p.path).Select(l => l.Split(' ')))
                     switch (parts[0])

@@ -187,7 +187,6 @@ static class Program
         if (client != null) throw new InvalidOperationException("Only the host starts a run");
         if (Run.instance) throw new InvalidOperationException("A run is already active");
         StartServer(0);
-        foreach (var u in LocalUserManager.readOnlyLocalUsersList) NetworkUserFor(u);
         var d = Difficulty(difficulty);
         BeginRun(d, d >= DifficultyIndex.Eclipse1 ? typeof(EclipseRun) : typeof(Run));
         LoadScene("golemplains");
@@ -276,7 +275,6 @@ static class Program
         var file = ProperSave.SaveFile.Read(path);
         if (Run.instance) EndRun();
         StartServer(0);
-        foreach (var u in LocalUserManager.readOnlyLocalUsersList) NetworkUserFor(u);
         BeginRun((DifficultyIndex)Enum.Parse(typeof(DifficultyIndex), file.run["difficulty"]), file.run["mode"] == nameof(EclipseRun) ? typeof(EclipseRun) : typeof(Run));
         LoadScene(file.run["scene"]);
         ProperSave.Loading.Ended(file);
