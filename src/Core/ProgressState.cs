@@ -60,7 +60,7 @@ namespace BeyondMastery.Core
             // empty records, unknown keys, and the capstone, which only Finish grants.
             if (Ended || e.Run != Id || e.Timeline != Timeline || !e.Complete || string.IsNullOrEmpty(e.Adapter) || string.IsNullOrEmpty(e.Resolution) || string.IsNullOrEmpty(e.Encounter) || e.Participants == null || e.Phases == null || !Catalogue.Challenges.Any(x => x.Key == e.Challenge && x.Key != "all_major_bosses")) return Array.Empty<Grant>();
             if (Evidence.Any(x => x.Encounter == e.Encounter && x.Challenge == e.Challenge)) return Array.Empty<Grant>();
-            if (e.Challenge.StartsWith("collective_")) { if (Branch != "" && Branch != e.Challenge) return Array.Empty<Grant>(); Branch = e.Challenge; }
+            if (e.Challenge.StartsWith("collective_") && Branch != "" && Branch != e.Challenge) return Array.Empty<Grant>();
             // Stores a copy, including the arrays, so later changes by the caller can't alter
             // stored proof.
             e = new Evidence { Encounter = e.Encounter, Challenge = e.Challenge, Scene = e.Scene, Adapter = e.Adapter, Resolution = e.Resolution, Karma = e.Karma, Complete = e.Complete, Phases = e.Phases.ToArray(), Participants = e.Participants.ToArray(), Utc = e.Utc, Run = e.Run, Timeline = e.Timeline };
@@ -69,6 +69,7 @@ namespace BeyondMastery.Core
             // Stops at 512 stored records by throwing, not by silently dropping evidence.
             if (Evidence.Count >= 512) throw new InvalidOperationException("Run evidence bound exceeded; refusing incomplete proof.");
             Evidence.Add(e);
+            if (e.Challenge.StartsWith("collective_")) Branch = e.Challenge;
             // Non-qualifying evidence is still kept, although it yields no grants.
             if (!Qualifies(e)) return Array.Empty<Grant>();
             return Players.Where(p => e.Participants.Contains(p.Player)).Select(p => MakeGrant(p, e.Challenge, new[] { e })).ToArray();

@@ -133,9 +133,10 @@ internal sealed class NetworkBridge : IDisposable
                     // Only a higher sequence replaces a snapshot, so a retried older packet cannot
                     // overwrite newer state.
                     bool fresh=!lastSnapshot.TryGetValue(p.Profile,out var seen)||p.Sequence>seen;
-                    if (fresh)
+                    // An invalid snapshot is ignored, but the packet is still recorded and acked
+                    // so a grant committed above is not sent and committed again.
+                    if (fresh && p.Run.Schema==1 && p.Run.Players.Count==1 && p.Run.Players[0].Player==p.Player && p.Run.Evidence.Count<=512)
                     {
-                        if (p.Run.Schema!=1 || p.Run.Players.Count!=1 || p.Run.Players[0].Player!=p.Player || p.Run.Evidence.Count>512) return;
                         var copy=Codec.Copy(p.Run);
                         // Host-side player keys are rewritten to the local profile key so the
                         // snapshot matches local records.
@@ -183,7 +184,7 @@ internal sealed class NetworkBridge : IDisposable
         // The grant is written to the durable outbox before sending, so it survives if the peer is
         // absent or disconnects.
         DurableOutbox.Enqueue(ledger, g);
-        if (peers.TryGetValue(g.Player,out var peer)) QueueState(peer,Codec.Copy(g));
+        if (peers.TryGetValue(g.Player,out var peer)&&peer.User) QueueState(peer,Codec.Copy(g));
         return true;
     }
     internal void BroadcastState() { foreach (var peer in peers.Values.Where(p=>p.User&&p.Connection!=null)) QueueState(peer,null); }
