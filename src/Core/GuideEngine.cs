@@ -46,7 +46,7 @@ namespace BeyondMastery.Core
             var a=new GuideAdvice{Count=run?.Count(player)??0,Status=RouteAvailability.Ready};
             if(run==null){a.Status=RouteAvailability.TemporarilyUnavailable;a.Next="Start an authoritative Monsoon run to track this attempt.";return a;}
             if(run.Ended||run.Branch=="collective_accept"){a.Status=RouteAvailability.Impossible;a.Next=run.Victory&&a.Count==8?"Attempt complete.":"This attempt ended. Permanent achievements remain earned.";return a;}
-            if(!Catalogue.StandardDifficulty(run.Difficulty)||run.Rules!="standard.monsoon-karma8.v1"){a.Status=RouteAvailability.Impossible;a.Next="This ruleset does not qualify for the standard challenge.";return a;}
+            if(!Catalogue.StandardDifficulty(run.Difficulty)||run.Rules!=Catalogue.Rules){a.Status=RouteAvailability.Impossible;a.Next="This ruleset does not qualify for the standard challenge.";return a;}
             // Disclosure 0 returns only the generic goal, so state and guide are read only when
             // disclosure is non-zero and fewer than eight encounters are done.
             if(disclosure==0){a.Next="Complete all eight major encounters, then win.";return a;}

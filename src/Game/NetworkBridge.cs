@@ -123,7 +123,7 @@ internal sealed class NetworkBridge : IDisposable
             {
                 if (p.Grant is not null)
                 {
-                    if (p.Grant.Player != p.Player || p.Grant.Provenance!="encounter" || p.Grant.Rules!="standard.monsoon-karma8.v1") return;
+                    if (p.Grant.Player != p.Player || p.Grant.Provenance!="encounter" || p.Grant.Rules!=Catalogue.Rules) return;
                     var local=Translate(p.Grant,p.Player,p.Profile);
                     // If the commit fails, no ack is sent, so the host will retry.
                     if (!plugin.Commit(local)) return;

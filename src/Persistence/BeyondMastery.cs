@@ -29,7 +29,7 @@ public sealed class Ledger:System.IDisposable{
 
 public static class Checkpoints{
  public static byte[] Save(RunState run){var copy=Codec.Copy(run);copy.Checkpoint=System.Guid.NewGuid().ToString("N");return Codec.Encode(copy);}
- public static RunState Restore(byte[] data){var r=Codec.Decode<RunState>(data);if(r.Schema!=1||r.Rules!="standard.monsoon-karma8.v1"||r.Ended||string.IsNullOrEmpty(r.Id)||r.Players==null||r.Evidence==null||r.Evidence.Count>512)throw new InvalidDataException("Unsupported run checkpoint");r.ParentCheckpoint=r.Checkpoint;r.Timeline=System.Guid.NewGuid().ToString("N");return r;}
+ public static RunState Restore(byte[] data){var r=Codec.Decode<RunState>(data);if(r.Schema!=1||r.Rules!=Catalogue.Rules||r.Ended||string.IsNullOrEmpty(r.Id)||r.Players==null||r.Evidence==null||r.Evidence.Count>512)throw new InvalidDataException("Unsupported run checkpoint");r.ParentCheckpoint=r.Checkpoint;r.Timeline=System.Guid.NewGuid().ToString("N");return r;}
 }
 
 public static class OfflineIdentity{
