@@ -49,10 +49,10 @@ internal sealed class EncounterAdapters : IDisposable
     {
         [Brother] = "mithrix_karma8",
         [Prov] = "echo_of_providence",
-        ["EntityStates.Missions.ChampRush."] = "anima_harvester",
-        ["EntityStates.SolusWing2."] = "solus_wing",
-        ["EntityStates.SolusHeart."] = "collective",
-        ["EntityStates.Missions.LunarScavengerEncounter."] = "twisted_scavenger"
+        [Harvester] = "anima_harvester",
+        [Wing] = "solus_wing",
+        [Heart] = "collective",
+        [Scav] = "twisted_scavenger"
     };
     /// <summary>
     /// One in-progress fight. Machine is the instance ID of the driving state machine, or of the
@@ -438,7 +438,7 @@ internal sealed class EncounterAdapters : IDisposable
         if (SceneCatalog.GetSceneDefForCurrentScene()?.baseSceneName != "limbo" || !encounter.combatSquad
             || !encounter.combatSquad.readOnlyMembersList.Any(m => m && LunarBody(m.GetBody()))) return;
         // Catalog spawns may precede LunarScavengerEncounter construction; attach once its state exists.
-        var machine = UnityEngine.Object.FindObjectsOfType<EntityStateMachine>().FirstOrDefault(m => Name(m.state).StartsWith("EntityStates.Missions.LunarScavengerEncounter.", StringComparison.Ordinal));
+        var machine = UnityEngine.Object.FindObjectsOfType<EntityStateMachine>().FirstOrDefault(m => Name(m.state).StartsWith(Scav, StringComparison.Ordinal));
         if (!machine) return;
         // Only the first squad attached to a record is watched. Later encounters return here.
         var proof = Start("twisted_scavenger", machine, Name(machine.state)); if (proof.Squad) return;
