@@ -355,8 +355,8 @@ internal sealed class EncounterAdapters : IDisposable
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)] private void ObserveWing(EntityStateMachine self, string before, string after)
     {
-        var ai = SolutionalHauntReferences.singletonInstance;
-        if (!ai || ai.phaseStateMachine != self) return;
+        var haunt = SolutionalHauntReferences.singletonInstance;
+        if (!haunt || haunt.phaseStateMachine != self) return;
         if (after == "EntityStates.SolusWing2.Mission1Tunnel") Start("solus_wing", self, after);
         if (!active.TryGetValue("solus_wing", out var e) || e.Machine != self.GetInstanceID()) return;
         e.Phases.Add(after);
@@ -365,16 +365,16 @@ internal sealed class EncounterAdapters : IDisposable
     }
     [MethodImpl(MethodImplOptions.NoInlining)] private void ObserveHeart(EntityStateMachine self, string after)
     {
-        var ai = UnityEngine.Object.FindObjectOfType<SolusWebMissionController>();
-        if (!ai) return;
+        var mission = UnityEngine.Object.FindObjectOfType<SolusWebMissionController>();
+        if (!mission) return;
         // The record starts only when the mission's own phase machine enters Mission0, and only
         // that machine adds phases.
-        if (Field(ai, "phaseStateMachine") as EntityStateMachine == self && after == "EntityStates.SolusHeart.Phase0.Mission0") Start("collective", self, after);
+        if (Field(mission, "phaseStateMachine") as EntityStateMachine == self && after == "EntityStates.SolusHeart.Phase0.Mission0") Start("collective", self, after);
         if (!active.TryGetValue("collective", out var e)) return;
-        if (Field(ai, "phaseStateMachine") as EntityStateMachine == self) e.Phases.Add(after);
+        if (Field(mission, "phaseStateMachine") as EntityStateMachine == self) e.Phases.Add(after);
         // The finale states arrive on the offering master's body machine, and they count only
         // after MissionCompleted has been seen on the phase machine.
-        if (ai.offeringMaster && self.gameObject == ai.offeringMaster.GetBodyObject() && e.Phases.Contains("EntityStates.SolusHeart.Death.MissionCompleted"))
+        if (mission.offeringMaster && self.gameObject == mission.offeringMaster.GetBodyObject() && e.Phases.Contains("EntityStates.SolusHeart.Death.MissionCompleted"))
         {
             string resolution = after == "EntityStates.SolusHeart.Death.SolusHeartFinaleSequence+OfferingAccepted" ? "collective_accept"
                 : after == "EntityStates.SolusHeart.Death.SolusHeartFinaleSequence+Death" ? "collective_reject" : null;
