@@ -95,12 +95,12 @@ internal sealed class NetworkBridge : IDisposable
                 if (ledger is not null)
                     foreach (var queued in DurableOutbox.ForPlayer(ledger, key)) QueueState(peer, queued);
             }
-            else if (p.Kind == "ack" && peers.TryGetValue(p.Player ?? "", out var ack) && ack.Connection == msg.conn && ack.User == user && ack.Nonce == p.Nonce)
+            else if (p.Kind == "ack" && peers.TryGetValue(p.Player ?? "", out var peer) && peer.Connection == msg.conn && peer.User == user && peer.Nonce == p.Nonce)
             {
                 // An outbox entry is cleared only after its grant is acknowledged. If there is no
                 // host ledger, the pending packet is kept so it will be resent.
-                if (ack.Pending.TryGetValue(p.Sequence, out var delivered) && delivered.Grant is not null) { var ledger = HostLedger(); if (ledger is null) return; DurableOutbox.Acknowledge(ledger, delivered.Grant); }
-                ack.Pending.Remove(p.Sequence);
+                if (peer.Pending.TryGetValue(p.Sequence, out var delivered) && delivered.Grant is not null) { var ledger = HostLedger(); if (ledger is null) return; DurableOutbox.Acknowledge(ledger, delivered.Grant); }
+                peer.Pending.Remove(p.Sequence);
             }
         }
         catch (Exception e) { plugin.Warn("Network evidence rejected: " + e.GetType().Name); }
