@@ -10,7 +10,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using BeyondMastery.API;
 using BeyondMastery.Core;
 using BeyondMastery.Persistence;
@@ -181,7 +180,7 @@ namespace BeyondMastery.Game
             foreach (var user in NetworkUser.readOnlyInstancesList)
             {
                 if (!user.isParticipating || user.master == null || user.master.teamIndex != TeamIndex.Player) continue;
-                var key = Player(user); var survivor = BeyondMastery.API.BeyondMasteryAPI.Resolve(user.GetSurvivorPreference());
+                var key = Player(user); var survivor = BeyondMasteryAPI.Resolve(user.GetSurvivorPreference());
                 if (key != null && survivor != null) Current.Bind(key, survivor.Key);
             }
         }
@@ -241,7 +240,7 @@ namespace BeyondMastery.Game
             // fresh is true only when Earn reports a new grant and the celebration has not been
             // claimed before; otherwise the grant is projected silently. The API is notified in
             // both cases.
-            try { if (ledger == null) throw new System.IO.IOException("Ledger unavailable"); var fresh = ledger.Earn(grant) && ledger.ClaimCelebration(grant.Id); Project(user, grant, fresh); BeyondMastery.API.BeyondMasteryAPI.Earned(grant.Player, grant.Entitlement); return true; }
+            try { if (ledger == null) throw new System.IO.IOException("Ledger unavailable"); var fresh = ledger.Earn(grant) && ledger.ClaimCelebration(grant.Id); Project(user, grant, fresh); BeyondMasteryAPI.Earned(grant.Player, grant.Entitlement); return true; }
             catch (Exception e) { if (!pending.Any(g => g.Player == grant.Player && g.Id == grant.Id) && pending.Count < 512) pending.Add(grant); Warn("Progress not saved; pending retry: " + e.Message); return false; }
         }
         void Update()

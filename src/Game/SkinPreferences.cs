@@ -12,7 +12,6 @@ using System.Linq;
 using BeyondMastery.API;
 using BeyondMastery.Persistence;
 using RoR2;
-using UnityEngine;
 
 namespace BeyondMastery.Game
 {

@@ -1,5 +1,4 @@
 using System.IO;
-using System.IO.Compression;
 using System.Runtime.Serialization;
 namespace BeyondMastery.Persistence;
 using BeyondMastery.Core;
